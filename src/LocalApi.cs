@@ -43,8 +43,9 @@ public sealed class LocalApi:IAsyncDisposable
     do{result=await ws.ReceiveAsync(new ArraySegment<byte>(buffer),cancel.Token);if(result.MessageType==WebSocketMessageType.Close){await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure,"",cancel.Token);return;}if(result.MessageType!=WebSocketMessageType.Text||body.Length+result.Count>262144)throw new InvalidDataException("Mensaje fuera de límites");body.Write(buffer,0,result.Count);}while(!result.EndOfMessage);
     object response;
     // Handlers signal auth errors by NotSupportedException (401); any other failure becomes 400
-    // and the connection stays open. String replies are sent as is, others as JSON text.
-    try{using var json=JsonDocument.Parse(body.ToArray());var reply=await handler(json.RootElement.Clone());response=new{code=200,message=reply as string??JsonSerializer.Serialize(reply)};}catch(NotSupportedException error){response=new{code=401,message=error.Message};}catch(Exception error){response=new{code=400,message=error.Message};}
+    // and the connection stays open. Replies are {StatusCode, result}: string results as is, others as
+    // JSON text.
+    try{using var json=JsonDocument.Parse(body.ToArray());var reply=await handler(json.RootElement.Clone());response=new{StatusCode=200,result=reply as string??JsonSerializer.Serialize(reply)};}catch(NotSupportedException error){response=new{StatusCode=401,result=error.Message};}catch(Exception error){response=new{StatusCode=400,result=error.Message};}
     await ws.SendAsync(new ArraySegment<byte>(JsonSerializer.SerializeToUtf8Bytes(response)),WebSocketMessageType.Text,true,cancel.Token);
    }
   }
