@@ -45,7 +45,7 @@ public sealed class VideoSession(Adb adb, string serial, Action<System.Windows.M
             // adb prints the port chosen for tcp:0; if the reply cannot be parsed, the random
             // fallback in 0x480..0xbfe is used.
             port = (await adb.Run(serial, ["forward", "tcp:0", $"localabstract:scrcpy_{id}"], CancellationToken.None)).Split(':').Last().Trim() is {} text && int.TryParse(text, out int parsed) ? parsed : first;
-            server = adb.Create(serial, ["shell", $"CLASSPATH={remotePath}", "app_process", "/", "com.genymobile.scrcpy.Server", "3.4", $"scid={id}", "log_level=error", "audio=false", "control=true", "tunnel_forward=true", "send_device_meta=false", $"max_size={size}", $"max_fps={fps}", "video_codec=h264"]);
+            server = adb.Create(serial, ["shell", $"CLASSPATH={remotePath}", "app_process", "/", "com.genymobile.scrcpy.Server", "3.3.3", $"scid={id}", "log_level=error", "audio=false", "control=true", "tunnel_forward=true", "send_device_meta=false", $"max_size={size}", $"max_fps={fps}", "video_codec=h264"]);
             server.Start(); _ = DrainServer(server);
             // Gives the server time to open its socket before the first connect try.
             await Task.Delay(700);
@@ -69,6 +69,7 @@ public sealed class VideoSession(Adb adb, string serial, Action<System.Windows.M
                     client.Dispose();
                     await Task.Delay(100, timeout.Token);
                 }
+                catch { client.Dispose(); throw; }
             }
             // The control socket has to connect second, because the server accepts video first and
             // then control.
