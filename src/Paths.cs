@@ -22,8 +22,8 @@ public static class Paths
    Directory.CreateDirectory(Data);
    // A named mutex serializes unpacking across processes of the same session; the ready check runs
    // inside it so a second process sees a finished engine.
-   using var machine=new Mutex(false,@"Local\IxsaTra.Engine.3.3.3.v1");
-   if(!machine.WaitOne(TimeSpan.FromMinutes(2)))throw new TimeoutException("Otro proceso está preparando el motor de vídeo.");
+   using var mutex=new Mutex(false,@"Local\IxsaTra.Engine.3.3.3.v1");
+   if(!mutex.WaitOne(TimeSpan.FromMinutes(2)))throw new TimeoutException("Otro proceso está preparando el motor de vídeo.");
    try
    {
     // The ready marker is written last, so a partially extracted engine is extracted again.
@@ -31,7 +31,7 @@ public static class Paths
     Directory.CreateDirectory(Engine);
     var assembly=Assembly.GetExecutingAssembly();
     using var stream=assembly.GetManifestResourceStream(assembly.GetManifestResourceNames().Single(n=>n.EndsWith("engine.zip")))!;
-    using var zip=new System.IO.Compression.ZipArchive(stream);
+    using var zip=new ZipArchive(stream);
     foreach(var entry in zip.Entries)
     {
      var output=Path.GetFullPath(Path.Combine(Engine,entry.FullName));
@@ -42,7 +42,7 @@ public static class Paths
     }
     File.WriteAllText(Path.Combine(Engine,"ready"),"scrcpy 3.3.3 / ffmpeg / adb");
    }
-   finally{machine.ReleaseMutex();}
+   finally{mutex.ReleaseMutex();}
   }).ConfigureAwait(false);
  }
 }
