@@ -41,10 +41,10 @@ public sealed class VideoSession(Adb adb, string serial, Action<System.Windows.M
             // The file name is made unique per source asset, and DisposeAsync deletes it.
             remotePath = "/data/local/tmp/ixsatra-" + Path.GetFileName(source).Replace("/", "");
             await adb.Run(serial, ["push", source, remotePath], CancellationToken.None, 180);
-            int first = 0x480 | new Random().Next(0, 0x77f);
+            int fallback = 0x480 | new Random().Next(0, 0x77f);
             // adb prints the port chosen for tcp:0; if the reply cannot be parsed, the random
             // fallback in 0x480..0xbfe is used.
-            port = (await adb.Run(serial, ["forward", "tcp:0", $"localabstract:scrcpy_{id}"], CancellationToken.None)).Split(':').Last().Trim() is {} text && int.TryParse(text, out int parsed) ? parsed : first;
+            port = int.TryParse((await adb.Run(serial, ["forward", "tcp:0", $"localabstract:scrcpy_{id}"], CancellationToken.None)).Split(':').Last().Trim(), out int parsed) ? parsed : fallback;
             server = adb.Create(serial, ["shell", $"CLASSPATH={remotePath}", "app_process", "/", "com.genymobile.scrcpy.Server", "3.3.3", $"scid={id}", "log_level=error", "audio=false", "control=true", "tunnel_forward=true", "send_device_meta=false", $"max_size={size}", $"max_fps={fps}", "video_codec=h264"]);
             server.Start(); _ = DrainServer(server);
             // Gives the server time to open its socket before the first connect try.
@@ -137,7 +137,7 @@ public sealed class VideoSession(Adb adb, string serial, Action<System.Windows.M
                 if ((value & (1UL << 63)) != 0) configuration = data;
                 // A new recording starts only at a key frame, preceded by the last config packet,
                 // so the file can be decoded from its first byte.
-                lock (recordLock) if (recording != null && (!awaitKey || ((value & (1UL << 62)) != 0))) { if (awaitKey && configuration != null) recording.Write(configuration); awaitKey = false; if (!awaitKey) recording.Write(data); }
+                lock (recordLock) if (recording != null && (!awaitKey || ((value & (1UL << 62)) != 0))) { if (awaitKey && configuration != null) recording.Write(configuration); awaitKey = false; recording.Write(data); }
                 await decoder!.StandardInput.BaseStream.WriteAsync(data, cancel.Token);
                 await decoder.StandardInput.BaseStream.FlushAsync(cancel.Token);
             }
